@@ -2,6 +2,23 @@ using UnityEngine;
 
 namespace GladiatorArena.Game
 {
+    /// <summary>
+    /// The order is the contract: TierFor maps Tops index i to tier i + 1, RarityFor compares with
+    /// Extreme, TierCoin shows (int)t - 1 discs, and the wire sends (int)tier.
+    /// </summary>
+    internal enum RewardTier { None, Low, Medium, High, Extreme, Insane, Legendary }
+
+    /// <summary>One round's paid reward, as PayReward settles it and the reward event carries it.</summary>
+    internal sealed class RewardPayout
+    {
+        public RewardTier Tier;
+        public int PerPlayerK;
+        public int Players;
+        public int TotalK;
+        public int Kills;
+        public bool AtVictory;
+    }
+
     internal sealed class RewardRules
     {
         public int LowMaxKills = 5;

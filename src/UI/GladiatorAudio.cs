@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using GladiatorArena.Gladiators;
 using UnityEngine;
 
 namespace GladiatorArena.UI;

@@ -92,7 +92,7 @@ internal sealed class RespawnPanel
         _body.anchoredPosition = new Vector2(Width + 40f, 0f);
         anim.Tween(_body, "enter", 0.55f, GladiatorAnimationEngine.EaseOutBack,
             t => _body.anchoredPosition = new Vector2((1f - t) * (Width + 40f), 0f));
-        anim.Fade(_group, 1f, 0.3f, key: "fade");
+        anim.Fade(_group, 1f, 0.3f, channel: "fade");
         GladiatorAudio.Instance?.Impact();
     }
 

@@ -187,7 +187,7 @@ namespace GladiatorArena.UI
         /// for get a circular crop of it; the rest get initials. Returned as a
         /// list so the wheel can fade the whole thing at once while it spins.
         /// </summary>
-        public static List<Graphic> BuildPortrait(RectTransform parent, string monsterId, float size, bool big)
+        public static List<Graphic> BuildPortrait(RectTransform parent, string monsterId, float size, bool clip = false)
         {
             var kids = new List<Graphic>();
             var m = MonsterDatabase.ById(monsterId);
