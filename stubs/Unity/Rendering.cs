@@ -250,8 +250,10 @@ namespace UnityEngine
             get => _materials.Length > 0 ? _materials[0] : null;
             set
             {
-                if (_materials.Length == 0) _materials = new Material[1];
-                _materials[0] = value;
+                // A fresh array: a clone made by Instantiate may share the old one.
+                var m = _materials.Length == 0 ? new Material[1] : (Material[])_materials.Clone();
+                m[0] = value;
+                _materials = m;
             }
         }
 

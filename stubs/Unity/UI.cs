@@ -16,8 +16,7 @@ namespace UnityEngine
 
     public sealed class CanvasGroup : Behaviour
     {
-        public float alpha { get => _alpha; set => _alpha = Mathf.Clamp01(value); }
-        float _alpha = 1f;
+        public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
     }
