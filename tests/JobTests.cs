@@ -133,6 +133,8 @@ public sealed class JobTests
         var s = Arena.Game.Current;
         var ui = GladiatorUIManager.Instance;
         var ring = (CardRing)typeof(GladiatorUIManager).GetField("_ring", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ui);
+        Arena.Until(() => NetTime.Now >= s.StartTime);
+        Assert.Equal("ga_whoosh", AudioSource.LastPlayedClip.name);
         Arena.Until(() => NetTime.Now - s.StartTime > s.CountStop + 0.2f);
         Assert.True(ring.Locked);
         Assert.Equal(s.LocalPool(0).DisplayIndex, ring.ResultIndex);
@@ -339,6 +341,8 @@ public sealed class JobTests
         var after = Arena.Monsters();
         Assert.Equal(2, after.Count);
         Assert.Empty(after.Intersect(before));
+        var player = Arena.Players()[0].transform.position;
+        Assert.All(after, m => Assert.InRange(Vector3.Distance(m.transform.position, player), 15f, 30f));
         Arena.Run(1f);
         Assert.DoesNotContain("MONSTER MISSING / STUCK?", Arena.Texts());
     }
