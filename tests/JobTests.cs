@@ -393,7 +393,7 @@ public sealed class JobTests
         int mark = Arena.Mark();
         RunManager.instance.EnterLevel();
         Assert.Contains("blocked", Arena.Since(mark));
-        Assert.Empty(EnemyDirector.instance.enemiesSpawned.Where(p => p != null));
+        Assert.DoesNotContain(EnemyDirector.instance.enemiesSpawned, p => p != null);
         // Cap 2 reports one completed level while generating: 12 + 4 points, not 12 + 24.
         Assert.Equal(16, LevelGenerator.Instance.LevelPathPoints.Count(p => !p.Truck));
         Arena.Run(0.1f);
