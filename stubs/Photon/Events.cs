@@ -21,7 +21,6 @@ namespace ExitGames.Client.Photon
     public struct SendOptions
     {
         public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
 
         public bool Reliability { get; set; }
     }
@@ -31,6 +30,5 @@ namespace ExitGames.Client.Photon
     {
         public byte Code;
         public object CustomData { get; set; }
-        public int Sender { get; set; }
     }
 }

@@ -17,9 +17,6 @@ namespace Photon.Realtime
         public int ActorNumber { get; }
         public string NickName { get; set; }
         public bool IsLocal { get; }
-        public bool IsMasterClient => Photon.Pun.PhotonNetwork.MasterClient == this;
-
-        public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 }
 
@@ -42,9 +39,6 @@ namespace Photon.Pun
 
         /// <summary>As in PUN: only a peer in a room can be the master client.</summary>
         public static bool IsMasterClient => _inRoom && _master == Local;
-
-        /// <summary>Null outside a room, as in PUN.</summary>
-        public static Player MasterClient => _inRoom ? _master : null;
 
         public static Player LocalPlayer => Local;
 

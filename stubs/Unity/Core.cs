@@ -25,9 +25,6 @@ namespace UnityEngine
         public RequireComponent(Type requiredComponent, Type requiredComponent2) { Types = new[] { requiredComponent, requiredComponent2 }; }
     }
 
-    [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
 
     public class Object
     {
@@ -78,8 +75,6 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject._dontDestroy = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
-
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             var go = original as GameObject ?? (original as Component)?.gameObject;
@@ -89,12 +84,9 @@ namespace UnityEngine
         }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => Instantiate(original, position, rotation, null);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
             var go = original as GameObject ?? (original as Component)?.gameObject;
-            var map = Engine.CloneHierarchy(go, parent, position, rotation);
+            var map = Engine.CloneHierarchy(go, null, position, rotation);
             return (T)map[original];
         }
 
@@ -129,7 +121,6 @@ namespace UnityEngine
         internal bool _dontDestroy;
         internal bool _prefab;
         public int layer;
-        public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, null) { }
@@ -162,8 +153,6 @@ namespace UnityEngine
                 return p != null ? p.gameObject.activeInHierarchy : !_prefab;
             }
         }
-
-        internal bool InPrefab => transform.root.gameObject._prefab;
 
         internal void Attach(Component c)
         {
@@ -362,7 +351,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Vector3 _localPosition;
         internal Quaternion _localRotation = Quaternion.identity;
@@ -397,11 +386,9 @@ namespace UnityEngine
             set => _localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? _localScale : Vector3.Scale(_parent.lossyScale, _localScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -413,8 +400,6 @@ namespace UnityEngine
         }
 
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
 
         public void LookAt(Vector3 worldPosition)
         {
@@ -462,9 +447,6 @@ namespace UnityEngine
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
         }
 
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
     }
 
     /// <summary>Keeps the layout values as set; offsets are derived from them as Unity derives them.</summary>
@@ -497,17 +479,6 @@ namespace UnityEngine
                 anchoredPosition += Vector2.Scale(d, pivot);
             }
         }
-
-        // A root rect stands for a 1920x1080 screen.
-        public Rect rect
-        {
-            get
-            {
-                var parentSize = _parent is RectTransform p ? p.rect.size : new Vector2(1920f, 1080f);
-                var size = sizeDelta + Vector2.Scale(anchorMax - anchorMin, parentSize);
-                return new Rect(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
-            }
-        }
     }
 
     public static class Time
@@ -516,7 +487,6 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
         public static double realtimeSinceStartupAsDouble { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }

@@ -67,22 +67,6 @@ namespace UnityEngine
 
         public TextureFormat format { get; }
 
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            // Clamp addressing, as a Clamp-wrapped texture samples.
-            x = Mathf.Clamp(x, 0, width - 1);
-            y = Mathf.Clamp(y, 0, height - 1);
-            return _pixels[y * width + x];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || x >= width || y >= height) return;
-            _pixels[y * width + x] = color;
-        }
-
         public void SetPixels(Color[] colors)
         {
             CheckReadable();
@@ -213,10 +197,7 @@ namespace UnityEngine
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
 
         public void SetInt(string name, int value) => _floats[name] = value;
-        public void SetFloat(string name, float value) => _floats[name] = value;
         public void SetColor(string name, Color value) => _colors[name] = value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : Color.white;
     }
 

@@ -32,10 +32,6 @@ namespace TMPro
         public float fontSizeMax { get; set; } = 72f;
         public float characterSpacing { get; set; }
         public float lineSpacing { get; set; }
-        public bool enableWordWrapping { get; set; } = true;
-        public bool richText { get; set; } = true;
-        public TextOverflowModes overflowMode { get; set; } = TextOverflowModes.Overflow;
-        public Vector4 margin { get; set; }
     }
 
     public class TextMeshProUGUI : TMP_Text { }

@@ -1,5 +1,5 @@
-// Stand-in for Unity's UI (Canvas, CanvasGroup from UnityEngine; CanvasScaler, GraphicRaycaster, Graphic, Image,
-// RawImage, Mask, RectMask2D from UnityEngine.UI): headless, written from the plug-in's calls; not Unity's code.
+// Stand-in for Unity's UI (Canvas, CanvasGroup from UnityEngine; CanvasScaler, Graphic, Image, RawImage, Mask
+// from UnityEngine.UI): headless, written from the plug-in's calls; not Unity's code.
 // Nothing is laid out on a screen or drawn: every component keeps the properties set on it.
 namespace UnityEngine
 {
@@ -10,15 +10,11 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
-        public bool pixelPerfect { get; set; }
     }
 
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 }
 
@@ -33,10 +29,6 @@ namespace UnityEngine.UI
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
         public float matchWidthOrHeight { get; set; }
     }
-
-    // Raycasts need a pointer; headless there is none, so it only marks the canvas as clickable.
-    [RequireComponent(typeof(Canvas))]
-    public sealed class GraphicRaycaster : MonoBehaviour { }
 
     [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : MonoBehaviour
@@ -60,9 +52,6 @@ namespace UnityEngine.UI
         // Unity clamps the fill to [0, 1].
         public float fillAmount { get => _fillAmount; set => _fillAmount = Mathf.Clamp01(value); }
         float _fillAmount = 1f;
-        public int fillOrigin { get; set; }
-        public bool preserveAspect { get; set; }
-        public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     public class RawImage : MaskableGraphic
@@ -76,7 +65,4 @@ namespace UnityEngine.UI
     {
         public bool showMaskGraphic { get; set; } = true;
     }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class RectMask2D : MonoBehaviour { }
 }
