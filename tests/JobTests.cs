@@ -270,7 +270,6 @@ public sealed class JobTests
         // One elite per pool: orange glow and double health.
         var elites = Arena.Monsters().Where(m => m.GetComponentInChildren<Light>(true)?.color == ArenaTwists.EliteColor).ToList();
         Assert.Equal(2, elites.Count);
-        var prefab = elites[0].Enemy.Health;
         Assert.Equal(2 * MonsterDatabase.Available().Single(m => m.Name == elites[0].enemyName).Setup.spawnObjects[0].Prefab
             .GetComponentInChildren<EnemyHealth>(true).health, elites[0].Enemy.Health.health);
         var player = Arena.Players()[0];
