@@ -65,10 +65,13 @@ public sealed class JobTests
         Arena.Run(0.4f);
         var s = Arena.Game.Current;
         Assert.NotNull(s);
-        Assert.Contains($"Player1 rolled {s.Pools[0].Total}x", Arena.Since(mark));
+        // The monsters spawned, named and counted are the one the wheel rolled.
+        string name = MonsterDatabase.Available().Single(m => m.Id == s.Pools[0].MonsterId).Name;
+        Assert.Contains($"Player1 rolled {s.Pools[0].Total}x {name}", Arena.Since(mark));
         Arena.Until(() => Arena.Game.RoundLive);
-        Assert.Contains($"spawned {s.Pools[0].Total}/{s.Pools[0].Total}x", Arena.Since(mark));
+        Assert.Contains($"spawned {s.Pools[0].Total}/{s.Pools[0].Total}x {name} ", Arena.Since(mark));
         Assert.Equal(s.Pools[0].Total, Arena.Monsters().Count);
+        Assert.All(Arena.Monsters(), m => Assert.Equal(name, m.enemyName));
         Arena.Run(10f);
         Assert.Same(s, Arena.Game.Current);
     }
@@ -152,7 +155,13 @@ public sealed class JobTests
     [Fact]
     public void J06_AKillCountsOnceAndUpdatesTheTrackerAndTheNetwork()
     {
-        var s = Arena.Round(() => { GladiatorConfig.MinMonsterCount.Value = 3; GladiatorConfig.MaxMonsterCount.Value = 3; }, players: 2);
+        var s = Arena.Round(() =>
+        {
+            GladiatorConfig.MinMonsterCount.Value = 3;
+            GladiatorConfig.MaxMonsterCount.Value = 3;
+            GladiatorConfig.MysteryPercent.Value = 100f;
+        }, players: 2);
+        Assert.DoesNotContain(Arena.Texts(), t => t.Contains(" / "));
         NetworkedEvent.Raised.Clear();
         var victim = Arena.Monsters()[0];
         victim.Enemy.Health.Hurt(9999, Vector3.zero);
@@ -163,7 +172,9 @@ public sealed class JobTests
         Assert.Equal(1, s.Kills);
         var counts = NetworkedEvent.Raised.Last(e => e.Name == "GladiatorArena_Counts");
         Assert.Equal(s.Pools.Select(p => p.Remaining), (int[])((object[])counts.Content)[1]);
+        // Both pools are mystery pools: the first kill gives the victim's away on its card.
         Assert.Contains(Arena.Texts(), t => t == "2 / 3");
+        Assert.Contains(victim.enemyName.ToUpperInvariant(), Arena.Texts());
     }
 
     [Fact]
@@ -201,6 +212,10 @@ public sealed class JobTests
         // 14 kills: Medium, $100K for each of the 2 players.
         Assert.Equal(before + 200, SemiFunc.StatGetRunCurrency());
         Assert.Contains("Medium", Arena.Texts());
+        // The panel's count-up ends on the paid total.
+        Arena.Run(1f);
+        Assert.Contains("$200K", Arena.Texts());
+        Assert.Contains("$100K x 2", Arena.Texts());
         var reward = (int[])((object[])NetworkedEvent.Raised.Last(e => e.Name == "GladiatorArena_Reward").Content)[0];
         Assert.Equal(new[] { (int)RewardTier.Medium, 100, 2, 200, 14, 1 }, reward);
         // The level's completion does not pay a second time.
