@@ -205,11 +205,21 @@ public sealed class JobTests
     [Fact]
     public void J08_RewardIsPaidOncePerPlayerFromTheKillTier()
     {
-        var s = Arena.Round(() => { GladiatorConfig.MinMonsterCount.Value = 7; GladiatorConfig.MaxMonsterCount.Value = 7; }, players: 2);
+        // A double round: each of the 2 players owns two pools of 3.
+        var s = Arena.Round(() =>
+        {
+            GladiatorConfig.ExtremeEnabled.Value = true;
+            GladiatorConfig.DoublePullChance.Value = 100f;
+            GladiatorConfig.TriplePullChance.Value = 0f;
+            GladiatorConfig.QuadPullChance.Value = 0f;
+            GladiatorConfig.QuintPullChance.Value = 0f;
+            GladiatorConfig.MinMonsterCount.Value = 3;
+            GladiatorConfig.MaxMonsterCount.Value = 3;
+        }, players: 2);
         int before = SemiFunc.StatGetRunCurrency();
         Arena.Kill();
         Arena.Run(1f);
-        // 14 kills: Medium, $100K for each of the 2 players.
+        // 12 kills: Medium, $100K for each of the 2 players, not for each of the 4 pools.
         Assert.Equal(before + 200, SemiFunc.StatGetRunCurrency());
         Assert.Contains("Medium", Arena.Texts());
         // The panel's count-up ends on the paid total.
@@ -217,7 +227,7 @@ public sealed class JobTests
         Assert.Contains("$200K", Arena.Texts());
         Assert.Contains("$100K x 2", Arena.Texts());
         var reward = (int[])((object[])NetworkedEvent.Raised.Last(e => e.Name == "GladiatorArena_Reward").Content)[0];
-        Assert.Equal(new[] { (int)RewardTier.Medium, 100, 2, 200, 14, 1 }, reward);
+        Assert.Equal(new[] { (int)RewardTier.Medium, 100, 2, 200, 12, 1 }, reward);
         // The level's completion does not pay a second time.
         RunManager.instance.ChangeLevel(true, false, RunManager.ChangeLevelType.Normal);
         Assert.Equal(before + 200, SemiFunc.StatGetRunCurrency());
@@ -411,7 +421,10 @@ public sealed class JobTests
         // Cap 2 reports one completed level while generating: 12 + 4 points, not 12 + 24.
         Assert.Equal(16, LevelGenerator.Instance.LevelPathPoints.Count(p => !p.Truck));
         Arena.Run(0.1f);
-        Assert.Equal(100, UnityEngine.Object.FindFirstObjectByType<ChargingStation>().chargeTotal);
+        var station = UnityEngine.Object.FindFirstObjectByType<ChargingStation>();
+        Assert.Equal(100, station.chargeTotal);
+        // The charge that Start took from the raised crystal count is kept.
+        Assert.Equal(1000, station.chargeInt);
         RunManager.instance.ChangeLevel(false, true, RunManager.ChangeLevelType.Normal);
         Assert.Same(RunManager.instance.levelLobby, RunManager.instance.levelCurrent);
         RunManager.instance.EnterShop();

@@ -348,8 +348,6 @@ namespace GladiatorArena.Game
                 if (sm == null || sm.itemsPurchased == null) return;
                 if (state < 0) sm.itemsPurchased.Remove(CrystalItem);
                 else sm.itemsPurchased[CrystalItem] = state;
-                // chargeInt receives the restored purchase count, or 0 when the entry was removed.
-                chargeInt = Mathf.Max(state, 0);
             }
         }
     }

@@ -164,7 +164,10 @@ internal sealed class GladiatorGameManager : MonoBehaviour
         int requested = 0;
         for (int i = 0; i < s.Pools.Length; i++)
         {
-            int missing = Mathf.Max(s.Pools[i].Total - _kills[i], 0);
+            // Monsters still tracked are alive, so they are not missing.
+            int alive = 0;
+            foreach (Tracked t in _tracked) if (!t.Done && t.Pool == i) alive++;
+            int missing = Mathf.Max(s.Pools[i].Total - _kills[i] - alive, 0);
             if (missing == 0 || _refilling[i]) continue;
 
             // Reset the refill limit of this pool.
@@ -367,7 +370,7 @@ internal sealed class GladiatorGameManager : MonoBehaviour
         _refillAt = new float[n];
         _refilling = new bool[n];
         _refills = new int[n];
-        SpawnWeapons(n);
+        SpawnWeapons(n / s.Picks);
         // Pools spawn one after another. _spawningDone is set only after all of them, so tracking
         // and rewards wait for the full spawn.
         for (int i = 0; i < n; i++)
@@ -634,7 +637,8 @@ internal sealed class GladiatorGameManager : MonoBehaviour
             ArenaTwists.Announce($"{ArenaChallenges.Name(s.Challenge)} challenge: +{challengePct}% money", ArenaChallenges.ColorOf(s.Challenge));
         }
 
-        int players = Mathf.Max(1, s.Pools.Length);
+        // Each player owns Picks pools, so the pool count divided by Picks is the player count.
+        int players = Mathf.Max(1, s.Pools.Length / s.Picks);
         RewardPayout payout = new()
         {
             Tier = tier,

@@ -41,7 +41,7 @@ namespace GladiatorArena.Game
         public string OwnerName;
         public int MonsterIndex;
         public int Phase;                    // 0 = first/normal stop
-        public int ExtremeSlot;              // EnemyCatalog.AllEnemies index
+        public int ExtremeSlot;              // WheelIds index of the extreme field
         public int DisplayIndex;             // picker highlight for this phase
 
         /// <summary>
