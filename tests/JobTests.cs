@@ -217,8 +217,22 @@ public sealed class JobTests
             GladiatorConfig.MaxMonsterCount.Value = 3;
         }, players: 2);
         int before = SemiFunc.StatGetRunCurrency();
+        // Low, then Medium while the meter still shakes from Low: it settles where it was.
+        Arena.Kill(1);
+        Arena.Until(() => s.Kills == 1);
         Arena.Kill();
         Arena.Run(1f);
+        var body = UnityEngine.Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.InstanceID)
+            .Single(r => r.name == "Body" && r.parent.name == "RewardMeter");
+        Assert.Equal(Vector2.zero, body.anchoredPosition);
+        // A coin set at once during a flip keeps the new tier, at full width.
+        var coin = TierCoin.Build(body, "Coin", 40f);
+        coin.SetTier(RewardTier.High, true);
+        Arena.Run(0.1f);
+        coin.SetTier(RewardTier.Low, false);
+        Arena.Run(1f);
+        Assert.Equal("1", coin.Root.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Single(g => g.name == "Glyph").text);
+        Assert.Equal(Vector3.one, coin.Root.Find("Flip").localScale);
         // 12 kills: Medium, $100K for each of the 2 players, not for each of the 4 pools.
         Assert.Equal(before + 200, SemiFunc.StatGetRunCurrency());
         Assert.Contains("Medium", Arena.Texts());

@@ -20,6 +20,8 @@ namespace GladiatorArena.UI
 
         // at most one tween per (object, channel) so concurrent sequences don't fight
         private readonly Dictionary<(int, string), Coroutine> _running = new Dictionary<(int, string), Coroutine>();
+        // rest position of each rect while a shake on it runs, so a repeated shake returns there
+        private readonly Dictionary<int, Vector2> _shakeRest = new Dictionary<int, Vector2>();
 
         void Awake() => Instance = this;
 
@@ -107,15 +109,18 @@ namespace GladiatorArena.UI
         /// <summary>Jitter an RT around its resting position with a damping envelope.</summary>
         public void ShakeRect(RectTransform rt, float strength = 14f, float duration = 0.3f)
         {
-            // The rest position is read at call time; done puts it back.
-            var basePos = rt.anchoredPosition;
+            // The rest position is read when no shake runs on rt, since a running one has moved
+            // it; done puts it back.
+            var id = rt.GetInstanceID();
+            if (!_running.ContainsKey((id, "shake"))) _shakeRest[id] = rt.anchoredPosition;
+            var basePos = _shakeRest[id];
             Tween(rt, "shake", duration, Linear, t =>
             {
                 // Amplitude decays quadratically, e.g. 25% of strength at the halfway point.
                 var a = strength * (1f - t) * (1f - t);
                 rt.anchoredPosition = basePos + new Vector2(
                     UnityEngine.Random.Range(-a, a), UnityEngine.Random.Range(-a, a));
-            }, () => rt.anchoredPosition = basePos);
+            }, () => { rt.anchoredPosition = basePos; _shakeRest.Remove(id); });
         }
 
         /// <summary>Animate Image.fillAmount.</summary>

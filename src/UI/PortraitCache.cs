@@ -373,7 +373,10 @@ internal static class PortraitCache
             var tex = new Texture2D(Size, Size, TextureFormat.RGBA32, false) { hideFlags = HideFlags.HideAndDontSave, filterMode = FilterMode.Bilinear };
             tex.ReadPixels(new Rect(0, 0, Size, Size), 0, 0);
             tex.Apply();
-            return HasContent(tex) ? tex : null;
+            if (HasContent(tex)) return tex;
+            // A blank render is dropped; its texture would otherwise outlive every scene.
+            UnityEngine.Object.Destroy(tex);
+            return null;
         }
         finally
         {

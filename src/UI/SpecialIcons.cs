@@ -253,6 +253,7 @@ namespace GladiatorArena.UI
                 case '2': return new[] { new[] { V(0, 1), V(1, 1), V(1, .5f), V(0, .5f), V(0, 0), V(1, 0) } };
                 case '4': return new[] { new[] { V(.8f, 0), V(.8f, 1), V(0, .35f), V(1, .35f) } };
                 case '3': return new[] { new[] { V(0, 1), V(1, 1), V(1, 0), V(0, 0) }, new[] { V(.3f, .5f), V(1, .5f) } };
+                case '5': return new[] { new[] { V(1, 1), V(0, 1), V(0, .5f), V(1, .5f), V(1, 0), V(0, 0) } };
                 // Any other character, including 'X', gets the two diagonals of a cross.
                 default: return new[] { new[] { V(0, 0), V(1, 1) }, new[] { V(0, 1), V(1, 0) } };
             }

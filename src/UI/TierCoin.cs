@@ -124,7 +124,9 @@ namespace GladiatorArena.UI
             if (!animate || anim == null)
             {
                 Paint(t);
-                // Restore full width in case a flip had left it partly squashed.
+                // An empty tween on the flip's key cancels a running flip, so its end can't repaint
+                // the old tier. Then full width is restored in case it had left the coin squashed.
+                anim?.Tween(_flip, "flip", 0f, GladiatorAnimationEngine.Linear, _ => { });
                 _flip.localScale = Vector3.one;
                 return;
             }
