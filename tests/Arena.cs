@@ -65,6 +65,16 @@ internal static class Arena
         configure?.Invoke();
     }
 
+    /// <summary>Extreme rounds on, with a pull band of 100% for `picks` picks and none for the others.</summary>
+    public static void Extreme(int picks)
+    {
+        GladiatorConfig.ExtremeEnabled.Value = true;
+        GladiatorConfig.DoublePullChance.Value = picks == 2 ? 100f : 0f;
+        GladiatorConfig.TriplePullChance.Value = picks == 3 ? 100f : 0f;
+        GladiatorConfig.QuadPullChance.Value = picks == 4 ? 100f : 0f;
+        GladiatorConfig.QuintPullChance.Value = picks == 5 ? 100f : 0f;
+    }
+
     /// <summary>A fresh level of the run with this config, seed and number of players.</summary>
     public static void Level(Action configure = null, int players = 1, int seed = 1)
     {

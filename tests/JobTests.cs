@@ -97,11 +97,7 @@ public sealed class JobTests
     {
         Arena.Level(() =>
         {
-            GladiatorConfig.ExtremeEnabled.Value = true;
-            GladiatorConfig.DoublePullChance.Value = 100f;
-            GladiatorConfig.TriplePullChance.Value = 0f;
-            GladiatorConfig.QuadPullChance.Value = 0f;
-            GladiatorConfig.QuintPullChance.Value = 0f;
+            Arena.Extreme(2);
             GladiatorConfig.MysteryPercent.Value = 1f;
             GladiatorConfig.MinMonsterCount.Value = 4;
             GladiatorConfig.MaxMonsterCount.Value = 9;
@@ -208,11 +204,7 @@ public sealed class JobTests
         // A double round: each of the 2 players owns two pools of 3.
         var s = Arena.Round(() =>
         {
-            GladiatorConfig.ExtremeEnabled.Value = true;
-            GladiatorConfig.DoublePullChance.Value = 100f;
-            GladiatorConfig.TriplePullChance.Value = 0f;
-            GladiatorConfig.QuadPullChance.Value = 0f;
-            GladiatorConfig.QuintPullChance.Value = 0f;
+            Arena.Extreme(2);
             GladiatorConfig.MinMonsterCount.Value = 3;
             GladiatorConfig.MaxMonsterCount.Value = 3;
         }, players: 2);

@@ -127,11 +127,7 @@ public sealed class RuleTests
         {
             Arena.Level(() =>
             {
-                GladiatorConfig.ExtremeEnabled.Value = true;
-                GladiatorConfig.DoublePullChance.Value = 0f;
-                GladiatorConfig.TriplePullChance.Value = 0f;
-                GladiatorConfig.QuadPullChance.Value = 0f;
-                GladiatorConfig.QuintPullChance.Value = 0f;
+                Arena.Extreme(1);
                 GladiatorConfig.MinMonsterCount.Value = 3;
                 configure();
             });
