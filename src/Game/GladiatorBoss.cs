@@ -17,12 +17,8 @@ namespace GladiatorArena.Game
         // Consecutive arenas survived (losses reset it). Host-side.
         public static int WinStreak;
 
-        /// <summary>
-        /// Colour channels are byte values divided by 255 to land in Unity's 0..1 range, e.g. 122 /
-        /// 255f ≈ 0.478.
-        /// </summary>
-        public static readonly Color EliteColor = new(255 / 255f, 122 / 255f, 26 / 255f);
-        public static readonly Color BountyColor = new(255 / 255f, 204 / 255f, 0 / 255f);
+        public static readonly Color EliteColor = GladiatorColors.Orange;
+        public static readonly Color BountyColor = GladiatorColors.CoinGold;
 
         /// <summary>
         /// Any kind other than MarkBounty gets the elite colour in AddGlow.

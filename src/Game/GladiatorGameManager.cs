@@ -682,9 +682,9 @@ internal sealed class GladiatorGameManager : MonoBehaviour
         {
             t.Boosted = true;
             ArenaEnemyPatcher.BoostHealth(t.Parent, 2f);
-            ArenaTwists.Mark(t.Parent, 1);
+            ArenaTwists.Mark(t.Parent, ArenaTwists.MarkElite);
         }
-        if (t.Bounty) ArenaTwists.Mark(t.Parent, 2);
+        if (t.Bounty) ArenaTwists.Mark(t.Parent, ArenaTwists.MarkBounty);
         if (Current != null) ArenaChallenges.OnMonsterSeen(t.Parent, Current.Challenge);
     }
 
@@ -787,7 +787,7 @@ internal sealed class GladiatorGameManager : MonoBehaviour
         if (t.Done) return;
         t.Bounty = true;
         // An unseen monster gets the mark from OnFirstSeen when it first appears.
-        if (t.SeenAlive) ArenaTwists.Mark(t.Parent, 2);
+        if (t.SeenAlive) ArenaTwists.Mark(t.Parent, ArenaTwists.MarkBounty);
         string monster = MonsterDatabase.ById(Current.Pools[t.Pool].MonsterId).Name;
         ArenaTwists.Announce($"Bounty on a gold {monster}  +{RewardRules.Money(GladiatorConfig.BountyRewardK.Value)}",
             ArenaTwists.BountyColor);
@@ -1175,7 +1175,7 @@ internal sealed class GladiatorGameManager : MonoBehaviour
 
         // Target challenge: the targeted player is hunted directly.
         RoundSetup current = Current;
-        if (current != null && current.Challenge == 3)
+        if (current != null && current.Challenge == ArenaChallenges.Marked)
         {
             // In the target challenge the targeted player is hunted every 6 s. If that player
             // isn't found, the normal 12 s pulse on a random player runs instead.

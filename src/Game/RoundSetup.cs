@@ -108,11 +108,11 @@ namespace GladiatorArena.Game
             }
         }
 
-        /// <summary>Challenge offered after the rolls settle (Challenge 1 = reroll pool, 2 = pick a different pool).</summary>
-        public int Challenge;                // 0 none, 1 reroll, 2 pick another pool's monster
-        public int TargetActor;              // challenge 2: whose pool gets re-picked
+        /// <summary>Challenge shown after the rolls settle, one of the ArenaChallenges ids.</summary>
+        public int Challenge;                // ArenaChallenges.None when no challenge was rolled
+        public int TargetActor;              // ArenaChallenges.Marked: the player the monsters hunt
         public const float ChallengeShow = 2.0f;
-        public int BonusKills;               // mid-round top-up from right-click rerolls
+        public int BonusKills;               // extra kills from elites, on top of the pool kills
 
         /// <summary>Offset from StartTime at which the first monster pool starts rolling.</summary>
         public float AStart { get { return Extreme ? Intro + Spin + Reveal : Intro; } }
