@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using GladiatorArena.Data;
 using GladiatorArena.UI;
@@ -8,7 +7,6 @@ using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 using Random = UnityEngine.Random;
-using Quaternion = UnityEngine.Quaternion;
 
 namespace GladiatorArena.Game
 {
@@ -81,9 +79,9 @@ namespace GladiatorArena.Game
         }
 
         // ── Player & heal helpers (reflection guarded against game updates) ──
-        private static System.Collections.Generic.IEnumerable<PlayerAvatar> LivingPlayers()
+        private static IEnumerable<PlayerAvatar> LivingPlayers()
         {
-            System.Collections.Generic.List<PlayerAvatar> list = null;
+            List<PlayerAvatar> list = null;
             try { list = SemiFunc.PlayerGetList(); } catch { }
             if (list == null) { yield break; }
             foreach (var p in list)

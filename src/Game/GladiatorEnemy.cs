@@ -7,8 +7,6 @@ using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Random = UnityEngine.Random;
-using Quaternion = UnityEngine.Quaternion;
 
 namespace GladiatorArena.Game
 {
@@ -39,12 +37,12 @@ namespace GladiatorArena.Game
         public static bool IsSpawned(EnemyParent p) => p != null && SpawnedRef.Invoke(p);
 
         // Instance ids of enemy parents whose monster has died.
-        public static readonly System.Collections.Generic.HashSet<int> Died =
-            new System.Collections.Generic.HashSet<int>();
+        public static readonly HashSet<int> Died =
+            new HashSet<int>();
 
         // Where and when each enemy orb valuable spawned, so it can be found again by position.
-        public static readonly System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Vector3, float>> RecentOrbs =
-            new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<Vector3, float>>();
+        public static readonly List<KeyValuePair<Vector3, float>> RecentOrbs =
+            new List<KeyValuePair<Vector3, float>>();
 
         public static bool OrbNear(Vector3 pos, float since)
         {
@@ -106,7 +104,7 @@ namespace GladiatorArena.Game
                 // Orbs older than 15 seconds are pruned only when a new orb starts, so the list
                 // can hold stale entries; OrbNear filters them by its 'since' time.
                 RecentOrbs.RemoveAll(o => Time.time - o.Value > 15f);
-                RecentOrbs.Add(new System.Collections.Generic.KeyValuePair<Vector3, float>(
+                RecentOrbs.Add(new KeyValuePair<Vector3, float>(
                     __instance.transform.position, Time.time));
             }
         }
@@ -324,9 +322,9 @@ namespace GladiatorArena.Game
                 sm.itemsPurchased[CrystalItem] = Mathf.Max(owned, 1000);
             }
 
-            private static void Postfix(int __state, ref int ___chargeInt)
+            private static void Postfix(int __state)
             {
-                Restore(__state, ref ___chargeInt);
+                Restore(__state);
             }
 
             /// <summary>
@@ -336,12 +334,11 @@ namespace GladiatorArena.Game
             /// </summary>
             private static Exception Finalizer(Exception __exception, int __state)
             {
-                int unused = 0;
-                Restore(__state, ref unused);
+                Restore(__state);
                 return __exception;
             }
 
-            private static void Restore(int state, ref int chargeInt)
+            private static void Restore(int state)
             {
                 if (state == int.MinValue) return;
                 var sm = StatsManager.instance;

@@ -201,7 +201,7 @@ internal sealed class GladiatorGameManager : MonoBehaviour
         List<(int Actor, string Name)> players = new();
         if (NetTime.IsOnline)
         {
-            foreach (Photon.Realtime.Player p in PhotonNetwork.PlayerList)
+            foreach (Player p in PhotonNetwork.PlayerList)
                 players.Add((p.ActorNumber, string.IsNullOrEmpty(p.NickName) ? "Player" : p.NickName));
         }
         else
@@ -426,7 +426,7 @@ internal sealed class GladiatorGameManager : MonoBehaviour
             // The index moves on with every attempt, so a failed spawn is retried at another
             // point. There are at most count + 10 attempts, 0.2 s apart.
             Vector3 point = points[(spawned + ++attempts) % Mathf.Max(1, points.Count)];
-            System.Collections.Generic.List<EnemyParent> parents = null;
+            List<EnemyParent> parents = null;
             try
             {
                 parents = Enemies.SpawnEnemy(info.Setup, point, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f), false);
@@ -889,12 +889,11 @@ internal sealed class GladiatorGameManager : MonoBehaviour
         if (bestCount > 1)
             chosen.Add(guns.Count > 0 ? guns[UnityEngine.Random.Range(0, guns.Count)] : loot[UnityEngine.Random.Range(0, loot.Count)]);
         Item ensured = chosen[0];
-        string ensuredName = ensured.itemName;
 
         while (chosen.Count < count) chosen.Add(loot[UnityEngine.Random.Range(0, loot.Count)]);
         Shuffle(chosen);
 
-        Plugin.Log.LogInfo($"Gladiator Arena: level {level}, {count} items ({basePile} base + {Mathf.Max(0, level - 2)} level bonus, {bestCount} guaranteed weapons, gun: {ensuredName})");
+        Plugin.Log.LogInfo($"Gladiator Arena: level {level}, {count} items ({basePile} base + {Mathf.Max(0, level - 2)} level bonus, {bestCount} guaranteed weapons, gun: {ensured.itemName})");
 
         // In a ring around the truck.
         Vector3 center = generator.LevelPathTruck.transform.position;

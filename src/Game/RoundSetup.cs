@@ -21,7 +21,7 @@ namespace GladiatorArena.Game
         {
             // Online, this is Photon's shared clock, so the host's StartTime means the same moment
             // on every client. Offline it is local realtime, which only this machine uses.
-            get { return IsOnline ? (double)Photon.Pun.PhotonNetwork.Time : (double)Time.realtimeSinceStartupAsDouble; }
+            get { return IsOnline ? Photon.Pun.PhotonNetwork.Time : Time.realtimeSinceStartupAsDouble; }
         }
 
         public static int LocalActor

@@ -33,12 +33,12 @@ namespace GladiatorArena.UI
         /// Index here is the slot index, so _cards[i] sits at angle _seg * i and matches ids[i] and
         /// ResultIndex.
         /// </summary>
-        private readonly System.Collections.Generic.List<Card> _cards = new System.Collections.Generic.List<Card>();
+        private readonly List<Card> _cards = new List<Card>();
         /// <summary>
         /// Same cards, re-sorted by Depth every frame to set sibling order; _cards itself is never
         /// reordered.
         /// </summary>
-        private readonly System.Collections.Generic.List<Card> _order = new System.Collections.Generic.List<Card>();
+        private readonly List<Card> _order = new List<Card>();
         private RectTransform _cardLayer, _plate, _pointer;
         private Image _hubGlow;
         private float _rx, _ry, _seg, _final, _start, _duration;

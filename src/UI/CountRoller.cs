@@ -10,7 +10,7 @@ namespace GladiatorArena.UI
     internal sealed class CountRoller
     {
         public RectTransform Root;
-        private TMPro.TextMeshProUGUI _num;
+        private TextMeshProUGUI _num;
         /// <summary>
         /// _n counts values from min to max inclusive.
         /// </summary>
