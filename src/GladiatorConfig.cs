@@ -38,7 +38,7 @@ namespace GladiatorArena
 
         public static ConfigEntry<bool> CosmeticDropEnabled;
         public static ConfigEntry<int> CosmeticDropChanceOneIn;
-        public static ConfigEntry<int> ExtremeFields;
+        public static ConfigEntry<int> DoublePullFields;
         public static ConfigEntry<int> TripleFields;
         public static ConfigEntry<int> QuadFields;
         public static ConfigEntry<int> QuintFields;
@@ -94,10 +94,10 @@ namespace GladiatorArena
                 "The monster wheel has special fields: Double pull (every player gets 2 different monsters), Triple threat (3) and Quad mayhem (4).");
 
             // Extreme wheel fields
-            ExtremeFields = cfg.Bind("1. Mode", "DoublePullFields", 5,
+            DoublePullFields = cfg.Bind("1. Mode", "DoublePullFields", 5,
                 new ConfigDescription("Number of Double pull fields on the monster wheel.",
                     new AcceptableValueRange<int>(1, 8)));
-            // ExtremeFields is stored under the key DoublePullFields and needs at least 1 field.
+            // DoublePullFields needs at least 1 field.
             // The Triple, Quad and Penta counts may be 0, which leaves that field off the wheel.
             TripleFields = cfg.Bind("1. Mode", "TripleThreatFields", 2,
                 new ConfigDescription("Number of Triple threat fields on the monster wheel (0 = none).",

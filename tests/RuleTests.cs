@@ -76,7 +76,7 @@ public sealed class RuleTests
         normal.Challenge = 2;
         Assert.Equal(8.5f, normal.SpawnAt, 3);
         var extreme = new RoundSetup { Spin = 3f, Picks = 3 };
-        Assert.Equal(5.3f, extreme.AStart, 3);
+        Assert.Equal(5.3f, extreme.FirstPhaseStart, 3);
         Assert.Equal(16.1f, extreme.PhaseStart(2), 3);
         Assert.Equal(20.0f, extreme.CountStop, 3);
 

@@ -219,7 +219,7 @@ internal sealed class GladiatorGameManager : MonoBehaviour
 
         // Special fields (double, triple, quad, quint, mystery) are spread over the wheel.
         bool extreme = GladiatorConfig.ExtremeEnabled.Value;
-        int doubles = extreme ? Mathf.Clamp(GladiatorConfig.ExtremeFields.Value, 1, 8) : 0;
+        int doubles = extreme ? Mathf.Clamp(GladiatorConfig.DoublePullFields.Value, 1, 8) : 0;
         int triples = extreme ? Mathf.Clamp(GladiatorConfig.TripleFields.Value, 0, 4) : 0;
         int quads = extreme ? Mathf.Clamp(GladiatorConfig.QuadFields.Value, 0, 4) : 0;
         int quints = extreme ? Mathf.Clamp(GladiatorConfig.QuintFields.Value, 0, 4) : 0;

@@ -115,15 +115,15 @@ namespace GladiatorArena.Game
         public int BonusKills;               // extra kills from elites, on top of the pool kills
 
         /// <summary>Offset from StartTime at which the first monster pool starts rolling.</summary>
-        public float AStart { get { return Extreme ? Intro + Spin + Reveal : Intro; } }
+        public float FirstPhaseStart { get { return Extreme ? Intro + Spin + Reveal : Intro; } }
 
         /// <summary>Time phase p's monster wheels begin rolling; phase spans spin + counts-lag + pause.</summary>
         public float PhaseStart(int phase)
         {
             // Worked timeline, Spin 3. Normal round: CountStop 0.7+3+0.9 = 4.6, ChallengeAt 6.2,
-            // SpawnAt 6.5 (8.5 with a challenge). Extreme with Picks 3: AStart 5.3, each phase 5.4
+            // SpawnAt 6.5 (8.5 with a challenge). Extreme with Picks 3: FirstPhaseStart 5.3, each phase 5.4
             // later, phase 2 at 16.1, CountStop 20.0.
-            return AStart + phase * (Spin + CountLag + Between);
+            return FirstPhaseStart + phase * (Spin + CountLag + Between);
         }
 
         /// <summary>Offset at which the last phase's counts settle.</summary>

@@ -62,8 +62,8 @@ sealed class GladiatorAudio : MonoBehaviour
             float f = t < 0.12f ? 523.3f : t < 0.24f ? 659.3f : 784f;
             // e restarts at each note's onset, so every note gets its own decay.
             float e = t < 0.12f ? t : t < 0.24f ? t - 0.12f : t - 0.24f;
-            float al = Mathf.Sin(2f * Mathf.PI * f * t) + 0.3f * Mathf.Sin(2f * Mathf.PI * f * 2f * t);
-            return al * 0.2f * Mathf.Exp(-e * (t < 0.24f ? 10f : 3f));
+            float tone = Mathf.Sin(2f * Mathf.PI * f * t) + 0.3f * Mathf.Sin(2f * Mathf.PI * f * 2f * t);
+            return tone * 0.2f * Mathf.Exp(-e * (t < 0.24f ? 10f : 3f));
         });
         _victory = Make("ga_victory", 2.2f, (t, d) =>
         {
@@ -82,11 +82,11 @@ sealed class GladiatorAudio : MonoBehaviour
         {
             float f = t < 0.09f ? 659.3f : 987.8f;
             float e = t < 0.09f ? t : t - 0.09f;
-            float al = (Mathf.Sin(2f * Mathf.PI * f * t) + 0.4f * Mathf.Sin(2f * Mathf.PI * f * 2f * t)) * Mathf.Exp(-e * (t < 0.09f ? 18f : 5f));
-            float dim = 2637f, off = 9f;
+            float tone = (Mathf.Sin(2f * Mathf.PI * f * t) + 0.4f * Mathf.Sin(2f * Mathf.PI * f * 2f * t)) * Mathf.Exp(-e * (t < 0.09f ? 18f : 5f));
+            float sparkleHz = 2637f, swellHz = 9f;
             // The 9 Hz factor makes the sparkle swell and vanish 18 times per second.
-            float sparkle = Mathf.Sin(2f * Mathf.PI * dim * t) * Mathf.Sin(2f * Mathf.PI * off * t) * 0.25f * Mathf.Exp(-t * 4f);
-            return (al + sparkle) * 0.18f;
+            float sparkle = Mathf.Sin(2f * Mathf.PI * sparkleHz * t) * Mathf.Sin(2f * Mathf.PI * swellHz * t) * 0.25f * Mathf.Exp(-t * 4f);
+            return (tone + sparkle) * 0.18f;
         });
         _cash = Make("ga_cash", 0.9f, (t, d) =>
         {

@@ -350,8 +350,8 @@ namespace GladiatorArena.UI
             // Finds the wedge under the pointer, the inverse of Configure's target. Example: angle
             // 247.5 with 45° wedges gives 112.5/45 = 2.5, so wedge 2. The clamp stops float
             // rounding near 360 from indexing past the last wedge.
-            int largest = Mathf.Clamp(Mathf.FloorToInt(Mathf.Repeat(-angle, 360f) / _seg), 0, _n - 1);
-            SetHub(largest);
+            int wedge = Mathf.Clamp(Mathf.FloorToInt(Mathf.Repeat(-angle, 360f) / _seg), 0, _n - 1);
+            SetHub(wedge);
         }
 
         /// <summary>Hub refresh: only redraws when the wedge changes.</summary>
@@ -381,25 +381,25 @@ namespace GladiatorArena.UI
         /// </summary>
         public void LockFlash(Color color)
         {
-            var ax = GladiatorAnimationEngine.Instance;
+            var anim = GladiatorAnimationEngine.Instance;
             // With no animation engine there is no flash; the wheel just stops.
-            if (ax == null) return;
+            if (anim == null) return;
 
-            ax.Tween(_flashImg, "lock", 0.55f, GladiatorAnimationEngine.EaseOutCubic, t =>
+            anim.Tween(_flashImg, "lock", 0.55f, GladiatorAnimationEngine.EaseOutCubic, t =>
             {
                 float s = 1f + 0.32f * t;
                 _flash.localScale = new Vector3(s, s, 1f);
                 _flashImg.color = GladiatorColors.A(color, 1f - t);
             });
 
-            ax.Tween(_glow, "glow", 0.8f, GladiatorAnimationEngine.EaseOutCubic, t =>
+            anim.Tween(_glow, "glow", 0.8f, GladiatorAnimationEngine.EaseOutCubic, t =>
             {
                 // The glow starts at the lock colour with 0.55 alpha and settles to Orange at
                 // 0.18, the value set in Build, so repeated flashes return to the same rest.
                 _glow.color = GladiatorColors.A(Color.Lerp(color, GladiatorColors.Orange, t), Mathf.Lerp(0.55f, 0.18f, t));
             });
 
-            ax.PunchScale(Root, 1.06f, 0.30f);
+            anim.PunchScale(Root, 1.06f, 0.30f);
         }
     }
 }
