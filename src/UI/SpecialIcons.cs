@@ -118,12 +118,12 @@ namespace GladiatorArena.UI
             var d = Circle(p, Vector2.zero, 78f);
             var c = Over(Clear, Color.Lerp(new Color(0.2f, 0.02f, 0.03f), new Color(0.05f, 0.01f, 0.01f), p.magnitude / 78f), Fill(d));
             var rim = Mathf.Abs(d + 5f) - 4f;
-            var helm = new Color(1f, 0.78f, 0.24f);
+            var rimGold = new Color(1f, 0.78f, 0.24f);
             // Atan2 gives -180..180, so +360 keeps Repeat's input positive. A 30° period gives 12
             // segments, half blood and half gold. For example, -10° becomes 350, and 350 mod 30 =
             // 20, so that pixel is gold.
-            var steel = Mathf.Repeat(Mathf.Atan2(p.y, p.x) * Mathf.Rad2Deg + 360f, 30f) < 15f;
-            c = Over(c, steel ? Blood : helm, Fill(rim));
+            var bloodSegment = Mathf.Repeat(Mathf.Atan2(p.y, p.x) * Mathf.Rad2Deg + 360f, 30f) < 15f;
+            c = Over(c, bloodSegment ? Blood : rimGold, Fill(rim));
             c = Skull(c, p, new Vector2(-33f, 0f), 0.68f);
             c = Skull(c, p, new Vector2(33f, 0f), 0.68f);
             // The large centre skull comes last so it overlaps the two side skulls.
@@ -131,7 +131,7 @@ namespace GladiatorArena.UI
             var ribbon = RoundBox(p, new Vector2(0f, -50f), new Vector2(23f, 12f), 3f, 0f);
             c = Add(c, Blood, 0.6f * Glow(ribbon, 5f));
             c = Over(c, Blood, Fill(ribbon));
-            c = Over(c, helm, Fill(Mathf.Abs(ribbon + 1.5f) - 1.3f));
+            c = Over(c, rimGold, Fill(Mathf.Abs(ribbon + 1.5f) - 1.3f));
             c = Over(c, Color.white, Fill(Text(p, "3X", new Vector2(-15f, -58f), 14f, 16f, 3f)));
             return Mask(c, d);
         }
@@ -166,7 +166,7 @@ namespace GladiatorArena.UI
             var disc = Clear;
             // The plate is centred at y = -4 so it frames the "5X" laid out from (-15, -12). The
             // glyphs span x -15..17 and y -12..4, inside the plate's -23..23 by -16..8.
-            var safeBrim = RoundBox(p, new Vector2(0f, -4f), new Vector2(23f, 12f), 3f, 0f);
+            var plate = RoundBox(p, new Vector2(0f, -4f), new Vector2(23f, 12f), 3f, 0f);
             disc = Over(disc, Color.Lerp(new Color(0.2f, 0.12f, 0.02f), new Color(0.05f, 0.03f, 0.01f), p.magnitude / 78f), Fill(d));
             var rim = Mathf.Abs(d + 5f) - 4f;
             var ang = Mathf.Atan2(p.y, p.x) * Mathf.Rad2Deg;
@@ -178,8 +178,8 @@ namespace GladiatorArena.UI
                 var a = (90f + i * 72f) * Mathf.Deg2Rad;
                 disc = Skull(disc, p, new Vector2(Mathf.Cos(a) * 38f, Mathf.Sin(a) * 38f + 6f), 0.5f);
             }
-            disc = Add(disc, Gold, 0.7f * Glow(safeBrim, 6f));
-            disc = Over(disc, Gold, Fill(safeBrim));
+            disc = Add(disc, Gold, 0.7f * Glow(plate, 6f));
+            disc = Over(disc, Gold, Fill(plate));
             disc = Over(disc, Ink, Fill(Text(p, "5X", new Vector2(-15f, -12f), 14f, 16f, 3f)));
             return Mask(disc, d);
         }
@@ -211,12 +211,12 @@ namespace GladiatorArena.UI
             var q = (p - o) / s;
             var head = Circle(q, new Vector2(0, 6), 21f);
             var jaw = RoundBox(q, new Vector2(0, -15), new Vector2(12, 8), 4, 0f);
-            var su = Mathf.Min(head, jaw) * s;
+            var skull = Mathf.Min(head, jaw) * s;
             // Skull filled deep red with a brighter rim so it reads as blood.
-            c = Add(c, Blood, 0.55f * Glow(su, 8f * s));
-            c = Over(c, Blood, Fill(su));
+            c = Add(c, Blood, 0.55f * Glow(skull, 8f * s));
+            c = Over(c, Blood, Fill(skull));
             // A 2 px lighter band sits 1.5 px inside the outline.
-            c = Over(c, Color.Lerp(Blood, Color.white, 0.35f), Fill(Mathf.Abs(su + 1.5f) - 1f));
+            c = Over(c, Color.Lerp(Blood, Color.white, 0.35f), Fill(Mathf.Abs(skull + 1.5f) - 1f));
             var sockets = Mathf.Min(Circle(q, new Vector2(-8, 3), 6.2f), Circle(q, new Vector2(8, 3), 6.2f)) * s;
             var nose = RoundBox(q, new Vector2(0, -6), new Vector2(2, 3), 1.5f, 0f) * s;
             var teeth = Mathf.Min(RoundBox(q, new Vector2(-5, -18), new Vector2(1.2f, 4), 1, 0f), RoundBox(q, new Vector2(5, -18), new Vector2(1.2f, 4), 1, 0f)) * s;
